@@ -15,7 +15,7 @@ namespace ELDEVIK {
         [Option('O', HelpText = "List Options.")]
         public bool ListOptions { get; set; }
         private int _TimeoutDelay = 60;
-        [Option('v', "timeout",  DefaultValue = 60, HelpText = "Set Timeout Delay after update completes. In Seconds: Minimum 10, Default 60.")]
+        [Option('v', "timeout",  Default = 60, HelpText = "Set Timeout Delay after update completes. In Seconds: Minimum 10, Default 60.")]
         public int TimeoutDelay {
             set {
                 if(value >= 10) {
@@ -59,7 +59,7 @@ namespace ELDEVIK {
             return IsNonEmpty(ref _HostDownloadFile);
         }
         private string _logFileName;
-        [Option('l', "log", DefaultValue = "dlslog.txt", Required = false, HelpText = "Log File to use, Default dlslog.txt. ")]
+        [Option('l', "log", Default = "dlslog.txt", Required = false, HelpText = "Log File to use, Default dlslog.txt. ")]
         public string LogFileName {
             get { return _logFileName; }
             set {
@@ -100,19 +100,19 @@ namespace ELDEVIK {
                     throw new Exception("Invalid Baud Rate Specified: " + baud.ToString());
             }
         }
-        [Option('b', "baud", DefaultValue = 9600, Required = false, HelpText = "Baud rate to Connect with before and during download. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified.  (2400|4800|9600|19200|38400|57600|115200)")]
+        [Option('b', "baud", Default = 9600, Required = false, HelpText = "Baud rate to Connect with before and during download. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified.  (2400|4800|9600|19200|38400|57600|115200)")]
         public int ConnectBaudRate {
             get { return _ConnectBaudRate; }
             set { _ConnectBaudRate = ValidBaudRate(value); }
         }
         private int _ReconnectBaudRate = 9600;
-        [Option('t', "tbaud", DefaultValue = 9600, Required = false, HelpText = "Baud rate to Re-Connect with after download completes. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (2400|4800|9600|19200|38400|57600|115200)")]
+        [Option('t', "tbaud", Default = 9600, Required = false, HelpText = "Baud rate to Re-Connect with after download completes. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (2400|4800|9600|19200|38400|57600|115200)")]
         public int ReconnectBaudRate {
             get { return _ReconnectBaudRate; }
             set { _ReconnectBaudRate = ValidBaudRate(value); }
         }
         private Parity _Parity = Parity.Odd;
-        [Option('p', "parity",DefaultValue="Odd", Required = false, HelpText = "Parity. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified.  (O|Odd|N|None|E|Even|M|Mark|S|Space)")]
+        [Option('p', "parity",Default="Odd", Required = false, HelpText = "Parity. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified.  (O|Odd|N|None|E|Even|M|Mark|S|Space)")]
         public string ParityString {
             get {
                 return _Parity.ToString();
@@ -140,7 +140,7 @@ namespace ELDEVIK {
             }
         }
         private int _DataBits = 7;
-        [Option('d', "databits", DefaultValue = 7, Required = false, HelpText = "Data Bits. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (7|8)")]
+        [Option('d', "databits", Default = 7, Required = false, HelpText = "Data Bits. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (7|8)")]
         public int DataBits {
             get { return _DataBits; }
             set {
@@ -154,7 +154,7 @@ namespace ELDEVIK {
             }
         }
         private int _StopBits = 1;
-        [Option('s', "stopbits", DefaultValue = 1, Required = false, HelpText = "Stop Bits. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (1|2)")]
+        [Option('s', "stopbits", Default = 1, Required = false, HelpText = "Stop Bits. Only Applicable to Serial Interfaces. Not Applicable if COM Port is not specified. (1|2)")]
         public int StopBits {
             get { return _StopBits; }
             set {
@@ -238,7 +238,7 @@ namespace ELDEVIK {
         /// Used to specify the model number of the scanner.  This will be checked before firmware/config update, and abort if incorrect.
         /// </summary>
         private String _modelNumberFilter;
-        [Option('F', "filter", DefaultValue=null,Required = false, HelpText = "Model Number Validation.  Validate the scanners model number before performing firmware/config update. x = scanner model number. The model number entered on the command line is compared to the model number extracted from the scanner. If the model numbers match the firmware/config update will proceed, if this does not match firmware/config update is performed. This option is only used when performing a firmware/config update. If this switch is not present, no comparison is performed and update will proceed. If the -r short model number option is used the command line must have one of the models listed. ***The short model numbers must be quoted on the command line***")]
+        [Option('F', "filter", Default=null,Required = false, HelpText = "Model Number Validation.  Validate the scanners model number before performing firmware/config update. x = scanner model number. The model number entered on the command line is compared to the model number extracted from the scanner. If the model numbers match the firmware/config update will proceed, if this does not match firmware/config update is performed. This option is only used when performing a firmware/config update. If this switch is not present, no comparison is performed and update will proceed. If the -r short model number option is used the command line must have one of the models listed. ***The short model numbers must be quoted on the command line***")]
         public String ModelNumberFilter {
             get {
                 return _modelNumberFilter;
@@ -304,15 +304,16 @@ namespace ELDEVIK {
         /// Return the Usage Help Text, used by the CommandLine Argument Parser Library.
         /// </summary>
         /// <returns></returns>
-        [HelpOption]
-        public string GetUsage() {
+        public string GetUsage(ParserResult<Options> result) {
             var help = new HelpText {
                 Copyright = new CopyrightInfo(Assembly.GetEntryAssembly().FullName, DateTime.Now.Year),
                 AdditionalNewLineAfterOption = true,
                 AddDashesToOption = true
             };
-            help.AddOptions(this);
-            HelpText.DefaultParsingErrorsHandler(this, help);
+            help.AddOptions(result);
+            if(result.Tag == ParserResultType.NotParsed) {
+                HelpText.DefaultParsingErrorsHandler(result, help);
+            }
             return help.ToString() + PrintShortModelNumbers() +  PrintScannerNames();
         }
         /// <summary>

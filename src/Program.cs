@@ -161,25 +161,27 @@ namespace ELDEVIK
       Options options = new Options();
       Parser parser; 
       bool retVal;
+      ParserResult<Options> result = null;
 
       try
       {
         parser = new Parser();
-        retVal = parser.ParseArguments(args, options);
+        result = parser.ParseArguments(() => options, args);
+        retVal = result.Tag == ParserResultType.Parsed;
         if (!retVal || options.ListOptions)
         {
-          Log(options.GetUsage());
+          Log(options.GetUsage(result));
           return -1;
         }
       }
       catch (Exception e)
       {
         LogException(e);
-        Log(options.GetUsage());
+        Log(options.GetUsage(result));
         return -1;
       }
 
-      if (options.HasLogFileName())
+      if (!options.HasLogFileName())
       {
         options.LogFileName = "ELDEVIK.log";
       }

@@ -37,6 +37,22 @@ namespace ELDEVIK {
         private OPOSScannerClass Scanner;
         private UpdateStates State;
 
+        /// <summary>
+        /// Constructor of UpdateModel Class.  Creates the OPOS Scanner, adds Event Handlers and opens the scanner's registry key.
+        /// </summary>
+        /// <param name="options">Scanner Options Class</param>
+        public UpdateModel(Options options) {
+            Scanner = new OPOSScannerClass();
+            Scanner.ErrorEvent += new ErrorEventHandler(Scanner_ErrorEvent);
+            Scanner.DirectIOEvent += new DirectIOEventHandler(Scanner_DirectIOEvent);
+            Scanner.DataEvent += new DataEventHandler(Scanner_DataEvent);
+            Scanner.StatusUpdateEvent += new StatusUpdateEventHandler(Scanner_StatusUpdateEvent);
+            Message += new StatusMessage(UpdateModel_Message);
+            Notification += new UpdateState(UpdateModel_Notification);
+            FinishedUpdate += new FinishUpdate(UpdateModel_FinishedUpdate);
+            OposKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS\SCANNER\" + options.ScannerName, true);
+        }
+
         public bool UpdateScanner(Options options) {
             if(State != UpdateStates.Connected) {
                 return Error(String.Format("Called Update Scanner While: {0}", State));
@@ -59,7 +75,7 @@ namespace ELDEVIK {
         }
 
         public bool DisconnectFromScanner(Options options) {
-            if(State == UpdateStates.None || State == UpdateStates.Updating) {
+            if(State == UpdateStates.Disconnected || State == UpdateStates.Updating) {
                 return Error(String.Format("DisconnectFromScanner While: {0}", State));
             }
             try {
@@ -84,7 +100,7 @@ namespace ELDEVIK {
         }
 
         public bool ConnectToScanner(Options options) {
-            if(State != UpdateStates.None) {
+            if(State != UpdateStates.Disconnected) {
                 return Error(String.Format("ConnectToScanner While: {0}", State));
             }
             if(OposKey == null) {
