@@ -48,13 +48,14 @@ namespace OposScanner_CCO {
         }
 
         public int ClaimDevice(int timeout) {
-            if(!File.Exists(DeviceFile())) {
+            string device = DeviceFile();
+            if(!File.Exists(device)) {
                 return OPOS_E_NOHARDWARE;
             }
             RegistryKey key = Registry.LocalMachine.OpenSubKey(ScannerKeys + DeviceName);
             if("1".Equals(key.GetValue("CheckIHSOnClaim"))) {
                 // The statistics file: the device's values and the connection it was claimed with.
-                List<string> lines = new List<string>(File.ReadAllLines(DeviceFile()));
+                List<string> lines = new List<string>(File.ReadAllLines(device));
                 foreach(string name in new[] { "Port", "BaudRate", "DataBits", "Parity", "StopBits" }) {
                     if(key.GetValue(name) != null) {
                         lines.Add(name + " = " + key.GetValue(name));
@@ -93,7 +94,8 @@ namespace OposScanner_CCO {
         /// </summary>
         private void Download(string file) {
             StatusUpdateEvent(OPOS_SUE_UF_PROGRESS + 1);
-            List<string> values = new List<string>(File.ReadAllLines(DeviceFile()));
+            string device = DeviceFile();
+            List<string> values = new List<string>(File.ReadAllLines(device));
             bool taken = false;
             foreach(string line in File.ReadAllLines(file)) {
                 int equal = line.IndexOf(" = ");
@@ -113,7 +115,7 @@ namespace OposScanner_CCO {
                 return;
             }
             StatusUpdateEvent(OPOS_SUE_UF_PROGRESS + 50);
-            File.WriteAllLines(DeviceFile(), values.ToArray());
+            File.WriteAllLines(device, values.ToArray());
             StatusUpdateEvent((int)OPOS_Constants.OPOS_SUE_UF_COMPLETE);
         }
 
