@@ -133,6 +133,9 @@ namespace ELDEVIK {
                     if(o.UseShortModelNames) {
                         var short_model_names = o.ShortModelNumbers;
                         foreach(var entry in short_model_names) {
+                            if(entry.Key.Length > scanner_model.Length) {
+                                continue;
+                            }
                             String substr = scanner_model.Substring(0, entry.Key.Length);
                             if(entry.Key.CompareTo(substr) == 0) {
                                 if(entry.Value.CompareTo(o.ModelNumberFilter) == 0) {
