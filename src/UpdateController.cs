@@ -6,11 +6,7 @@ using Microsoft.Win32;
 
 namespace ELDEVIK {
     public class UpdateController {
-        private UpdateModel.StatusMessage _Log;
-        public event UpdateModel.StatusMessage Log {
-            add { _Log = (UpdateModel.StatusMessage)Delegate.Combine(_Log, value); }
-            remove { _Log = (UpdateModel.StatusMessage)Delegate.Remove(_Log, value); }
-        }
+        public event UpdateModel.StatusMessage Log;
         private bool FinishedUpdate;
         private int FinishCode = -1;
         private String ModelNumberFilter;
@@ -114,13 +110,13 @@ namespace ELDEVIK {
                 if(Int32.TryParse(value, out number)) {
                     bReturn = ((number) < o.ECLevel) ? true : false;
                     if(!bReturn) {
-                        _Log("Scanner EC Level " + number.ToString() + " is greater than or equal to " + o.ECLevel.ToString());
+                        Log("Scanner EC Level " + number.ToString() + " is greater than or equal to " + o.ECLevel.ToString());
                     }
                 } else {
-                    _Log("Failed to Parse EC Level from File: " + value);
+                    Log("Failed to Parse EC Level from File: " + value);
                 }
             } else {
-                _Log("Failed to Load Application Revision Level From Scanner.");
+                Log("Failed to Load Application Revision Level From Scanner.");
             }
             return bReturn;
         }
@@ -161,11 +157,11 @@ namespace ELDEVIK {
 
         private void ScannerModel_Notification(UpdateStates state) {
             var state_string = String.Format("Scanner Model State Change: {0}", state);
-            _Log(state_string);
+            Log(state_string);
         }
 
         private void ScannerModel_Message(string message) {
-            _Log(message);
+            Log(message);
         }
         private void UpdateController_Message(String message) {
         }
@@ -211,7 +207,7 @@ namespace ELDEVIK {
                 sb.AppendLine(e.Message);
                 e = e.InnerException;
             }
-            _Log(sb.ToString());
+            Log(sb.ToString());
             return false;
         }
 

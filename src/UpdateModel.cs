@@ -9,25 +9,13 @@ using System.IO.Ports;
 namespace ELDEVIK {
     public class UpdateModel {
         private const int FIRMWARE_UPDATE_COMPLETE = 666;
-        private FinishUpdate _FinishedUpdate;
-        public event FinishUpdate FinishedUpdate {
-            add { _FinishedUpdate = (FinishUpdate)Delegate.Combine(_FinishedUpdate, value); }
-            remove { _FinishedUpdate = (FinishUpdate)Delegate.Remove(_FinishedUpdate, value); }
-        }
+        public event FinishUpdate FinishedUpdate;
         public delegate void FinishUpdate(int finish_code);
 
-        private UpdateState _Notification;
-        public event UpdateState Notification {
-            add { _Notification = (UpdateState)Delegate.Combine(_Notification, value); }
-            remove { _Notification = (UpdateState)Delegate.Remove(_Notification, value); }
-        }
+        public event UpdateState Notification;
         public delegate void UpdateState(UpdateStates state);
 
-        private StatusMessage _Message;
-        public event StatusMessage Message {
-            add { _Message = (StatusMessage)Delegate.Combine(_Message, value); }
-            remove { _Message = (StatusMessage)Delegate.Remove(_Message, value); }
-        }
+        public event StatusMessage Message;
         public delegate void StatusMessage(string message);
         
         private void UpdateModel_FinishedUpdate(int finish_code) {
@@ -155,11 +143,11 @@ namespace ELDEVIK {
             return false;
         }
         private void Log(string s) {
-            _Message(s);
+            Message(s);
         }
         private void ChangeState(UpdateStates state) {
             State = state;
-            _Notification(state);
+            Notification(state);
             Log(String.Format("Change State: {0}", state));
         }
         private void Scanner_ErrorEvent(int ResultCode, int ResultCodeExtended, int ErrorLocus, ref int pErrorResponse) {
@@ -188,7 +176,7 @@ namespace ELDEVIK {
                     case OPOS_Constants.OPOS_SUE_UF_COMPLETE: // 2200
                         Log(String.Format("Firmware Update Completed Successfully: {0}", (OPOS_Constants)Data));
                         ChangeState(UpdateStates.Connected);
-                        _FinishedUpdate(Data);
+                        FinishedUpdate(Data);
                         break;
                     case OPOS_Constants.OPOS_SUE_UF_FAILED_DEV_OK: // 2201
                     case OPOS_Constants.OPOS_SUE_UF_FAILED_DEV_UNRECOVERABLE: // 2202
@@ -197,7 +185,7 @@ namespace ELDEVIK {
                     case OPOS_Constants.OPOS_SUE_UF_COMPLETE_DEV_NOT_RESTORED: // 2205
                         Log(String.Format("Status Update Event Failed Firmware Results: {0}", (OPOS_Constants)Data));
                         ChangeState(UpdateStates.Connected);
-                        _FinishedUpdate(Data);
+                        FinishedUpdate(Data);
                         break;
                     default:
                         Log(String.Format("StatusUpdateEvent: {0}", Data));
