@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using System.Diagnostics;
 using OposScanner_CCO;
+using OPOSCONSTANTSLib;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Reflection;
@@ -104,7 +105,7 @@ namespace ELDEVIK
             Log("Waiting for scanners to reset and come back online. (" + options.TimeoutDelay + " seconds)");
             Thread.Sleep(options.TimeoutDelay * 1000);
 
-            if ((returnValue == 0 || returnValue == 2200) && uc.ConnectToScanner(options))
+            if ((returnValue == 0 || returnValue == (int)OPOS_Constants.OPOS_SUE_UF_COMPLETE) && uc.ConnectToScanner(options))
             {
               Dictionary<string, string> postVersions = uc.GetScannerDetails(options);
               PrintDict(postVersions);

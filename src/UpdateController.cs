@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Microsoft.Win32;
+using OPOSCONSTANTSLib;
 
 namespace ELDEVIK {
     public class UpdateController {
@@ -33,7 +34,7 @@ namespace ELDEVIK {
         /// </summary>
         /// <param name="finish_code">The OPOS LastUpdateStatus value</param>
         private void ScannerModel_FinishedUpdate(int finish_code) {
-            if(finish_code == 2200) {
+            if(finish_code == (int)OPOS_Constants.OPOS_SUE_UF_COMPLETE) {
                 FinishCode = 0;
             } else {
                 FinishCode = finish_code;
