@@ -322,7 +322,7 @@ namespace ELDEVIK {
         /// <param name="str">AString to be validated</param>
         /// <returns>True for Input String Non Null and Not Empty</returns>
         public bool IsNonEmpty(ref String str) {
-            return (((str != null) && (str != "")) ? true : false);
+            return (str != null) && (str != "");
         }
     }
 }

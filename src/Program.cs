@@ -53,7 +53,6 @@ namespace ELDEVIK
       try
       {
         regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS");
-        regKey.GetValueNames();
         string serviceOPOSDir = regKey.GetValue("ServiceOPOS").ToString();
         regKey.Close();
         regKey = null;

@@ -109,7 +109,7 @@ namespace ELDEVIK {
                 string value = PRFNamedValues["ApplicationRevisionLevel"];
                 Int32 number = 0;
                 if(Int32.TryParse(value, out number)) {
-                    bReturn = ((number) < o.ECLevel) ? true : false;
+                    bReturn = number < o.ECLevel;
                     if(!bReturn) {
                         Log("Scanner EC Level " + number.ToString() + " is greater than or equal to " + o.ECLevel.ToString());
                     }
@@ -171,7 +171,6 @@ namespace ELDEVIK {
             RegistryKey serviceOPOS = null;
             try {
                 serviceOPOS = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS");
-                var names = serviceOPOS.GetValueNames();
                 var active_subkey = serviceOPOS.GetValue("ServiceOPOS").ToString();
                 serviceOPOS.Close();
                 serviceOPOS = null;

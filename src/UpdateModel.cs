@@ -92,7 +92,7 @@ namespace ELDEVIK {
                 return Error(String.Format("ConnectToScanner While: {0}", State));
             }
             if(OposKey == null) {
-                return Error(String.Format("Invalid Registry Key."));
+                return Error("Invalid Registry Key.");
             }
             try {
                 String scanner_name = options.ScannerName;
@@ -165,7 +165,7 @@ namespace ELDEVIK {
             const int BEGIN_STATUS_MSG = 2100;
             const int END_STATUS_MSG = 2200;
             if(Data >= BEGIN_STATUS_MSG && Data < END_STATUS_MSG ) {
-                if(((Data - BEGIN_STATUS_MSG) == 1)) {
+                if((Data - BEGIN_STATUS_MSG) == 1) {
                     OposKey.SetValue("BaudRate", ReconnectBaudRate.ToString());
                 }
                 Log("Update Status: " + (Data - BEGIN_STATUS_MSG));
